@@ -81,7 +81,7 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
                         existWater.PrincipalName = water.PrincipalName;
                         existWater.PrincipalPhoneNum = water.PrincipalPhoneNum;
                         existWater.InstallDate = water.InstallDate;
-                        existWater.UpdateTime = water.UpdateTime;
+                        existWater.ChangeDate = water.ChangeDate;
                         existWater.CancelDate = water.CancelDate;
                         existWater.UpdateTime = DateTime.Now;
                     }
@@ -150,27 +150,25 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
             if (math.Success)
             {
                 var value = double.Parse(math.Value);
-                // value.ToString() may not match the original text. For "1.50m" the number prints
-                // as "1.5", the remaining text is "0m", and the call throws.
-                var unit = length.Replace(value.ToString(), "").ToLower();
+                var unit = length.Replace(math.Value, "").ToLower();
                 Converter.LengthUnits lengthUnits;
-                if (unit == Converter.LengthUnits.M.ToString())
+                if (unit == Converter.LengthUnits.M.ToString().ToLower())
                 {
                     lengthUnits = Converter.LengthUnits.M;
                 }
-                else if (unit == Converter.LengthUnits.CM.ToString())
+                else if (unit == Converter.LengthUnits.CM.ToString().ToLower())
                 {
                     lengthUnits = Converter.LengthUnits.CM;
                 }
-                else if (unit == Converter.LengthUnits.MM.ToString())
+                else if (unit == Converter.LengthUnits.MM.ToString().ToLower())
                 {
                     lengthUnits = Converter.LengthUnits.MM;
                 }
-                else if (unit == Converter.LengthUnits.KM.ToString())
+                else if (unit == Converter.LengthUnits.KM.ToString().ToLower())
                 {
                     lengthUnits = Converter.LengthUnits.KM;
                 }
-                else if (unit == Converter.LengthUnits.NM.ToString())
+                else if (unit == Converter.LengthUnits.NM.ToString().ToLower())
                 {
                     lengthUnits = Converter.LengthUnits.NM;
                 }
@@ -195,21 +193,21 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
             if (math.Success)
             {
                 var value = double.Parse(math.Value);
-                var unit = presure.Replace(value.ToString(), "").ToLower();
+                var unit = presure.Replace(math.Value, "").ToLower();
                 Converter.PresureUnits presureUnits;
-                if (unit == Converter.PresureUnits.MPA.ToString())
+                if (unit == Converter.PresureUnits.MPA.ToString().ToLower())
                 {
                     presureUnits = Converter.PresureUnits.MPA;
                 }
-                else if (unit == Converter.PresureUnits.KPA.ToString())
+                else if (unit == Converter.PresureUnits.KPA.ToString().ToLower())
                 {
                     presureUnits = Converter.PresureUnits.KPA;
                 }
-                else if (unit == Converter.PresureUnits.Pascal.ToString())
+                else if (unit == Converter.PresureUnits.Pascal.ToString().ToLower())
                 {
                     presureUnits = Converter.PresureUnits.Pascal;
                 }
-                else if (unit == Converter.PresureUnits.WaterZhu.ToString())
+                else if (unit == Converter.PresureUnits.WaterZhu.ToString().ToLower())
                 {
                     presureUnits = Converter.PresureUnits.WaterZhu;
                 }

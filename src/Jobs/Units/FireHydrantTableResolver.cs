@@ -1,4 +1,3 @@
-using Domain.Models.FireHydrants;
 using Infrastructure.Abstructions;
 using Infrastructure.Word;
 using EntityFramework;

@@ -1020,14 +1020,9 @@ namespace BackGround.Hangfire.Jobs.Units
             }
             //捕获单位
             Infrastructure.Converts.Converter.AreaUnits converter;
-            // The unit branches are tested in this order and the first match wins. Reordering them
-            // or adding a unit changes which unit is chosen for text that contains more than one
-            // of these markers.
-            if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.m.ToString()) || area.Contains("㎡") || area.Contains("平方米"))
-            {
-                converter = Infrastructure.Converts.Converter.AreaUnits.m;
-            }
-            else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.km.ToString()) || area.Contains("k㎡") || area.Contains("平方公里"))
+            // The unit branches are tested in this order and the first match wins. "m" also stands
+            // inside "km" and "mu", so the square-metre branch comes after the other units.
+            if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.km.ToString()) || area.Contains("k㎡") || area.Contains("平方公里"))
             {
                 converter = Infrastructure.Converts.Converter.AreaUnits.km;
             }
@@ -1046,6 +1041,10 @@ namespace BackGround.Hangfire.Jobs.Units
             else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.fen.ToString()))
             {
                 converter = Infrastructure.Converts.Converter.AreaUnits.fen;
+            }
+            else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.m.ToString()) || area.Contains("㎡") || area.Contains("平方米"))
+            {
+                converter = Infrastructure.Converts.Converter.AreaUnits.m;
             }
             else if (string.IsNullOrEmpty(area.Replace(match.Value, "").Trim()))
             {

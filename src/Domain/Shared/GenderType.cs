@@ -1,0 +1,8 @@
+namespace Domain.Shared
+{
+    public enum GenderType
+    {
+        Male,
+        Female
+    }
+}
