@@ -38,6 +38,8 @@ namespace Infrastructure.Excel
             {
                 return result;
             }
+            var headerRow = sheet.GetRow(0);
+            var memberRow = sheet.GetRow(1);
             for (var i = 2; i <= sheet.LastRowNum; i++)
             {
                 var row = sheet.GetRow(i);
@@ -46,7 +48,7 @@ namespace Infrastructure.Excel
                     continue;
                 }
                 var item = new T();
-                Fill(item, row, sheet.GetRow(0), sheet.GetRow(1), 0);
+                Fill(item, row, headerRow, memberRow, 0);
                 result.Add(item);
             }
             return result;
