@@ -77,6 +77,23 @@ namespace BackGround.Tests
             Assert.Equal("2022-06-01", updated[0].ChangeDate);
         }
 
+        [Fact]
+        public async Task ARowThatFailsToSaveDoesNotStopTheRowsAfterIt()
+        {
+            var path = HostFixture.TempFile(".docx");
+            SaveDocument(path,
+                new[] { "XHS-中山路-0001-地上式消火栓-新装", "地上", "中山路1号", "环状", "100mm", "0.30MPa", "城北水厂", "张三", "13800000000", "", "", "" },
+                new[] { "XHS-2", "地下", "中山路2号", "枝状", "1.50m", "300kPa", "城北水厂", "李四", "13900000000", "", "", "" });
+            var uniacid = _fixture.NewUniacid();
+            var fileId = _fixture.AddFile(path, uniacid);
+
+            await _fixture.WithShortColumn("Water", "Code", () =>
+                Assert.ThrowsAsync<Exception>(() => _fixture.Run<IImportFireHydrantsJob>(job => job.Execute(fileId))));
+
+            var codes = _fixture.Read(c => c.Water.Where(w => w.Uniacid == uniacid).Select(w => w.Code).ToList());
+            Assert.Equal(new[] { "XHS-2" }, codes);
+        }
+
         [Theory]
         [InlineData(Converter.LengthUnits.M, 1)]
         [InlineData(Converter.LengthUnits.CM, 0.01)]

@@ -1,5 +1,6 @@
 using Domain.Models.FileUploads;
 using EntityFramework;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using NPOI.SS.UserModel;
@@ -76,6 +77,23 @@ namespace BackGround.Tests
             using (var scope = Host.Services.CreateScope())
             {
                 return read(scope.ServiceProvider.GetRequiredService<FireStationDbContext>());
+            }
+        }
+
+        /// <summary>
+        /// Runs the action while the column holds at most 20 characters, as a stricter schema
+        /// would, so that a longer value fails to save.
+        /// </summary>
+        public async Task WithShortColumn(string table, string column, Func<Task> action)
+        {
+            Read(c => c.Database.ExecuteSqlRaw("ALTER TABLE " + table + " MODIFY " + column + " varchar(20) NULL"));
+            try
+            {
+                await action();
+            }
+            finally
+            {
+                Read(c => c.Database.ExecuteSqlRaw("ALTER TABLE " + table + " MODIFY " + column + " longtext NULL"));
             }
         }
 

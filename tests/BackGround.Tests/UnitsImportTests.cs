@@ -68,6 +68,29 @@ namespace BackGround.Tests
             Assert.Equal("错误级值:甲级", error.Message);
         }
 
+        [Fact]
+        public async Task ABlankAreaIsStoredAsZeroAndAFailedWelfareRowDoesNotStopTheRowsAfterIt()
+        {
+            var workbook = new XSSFWorkbook();
+            var groups = _groups.Take(6).Concat(_groups.Skip(7)).ToArray();
+            var members = _members.Take(6).Concat(_members.Skip(7)).ToArray();
+            HostFixture.AddSheet(workbook, "高层建筑", groups, members,
+                new[] { "紫峰大厦", "鼓楼区", "一级", "张三", "13800000000", "", "118.78", "32.04" });
+            HostFixture.AddSheet(workbook, "社会福利机构", groups, members,
+                new[] { "阳光养老院", "鼓楼区", "二级", "赵六", "025-83000000 转 8001 值班室", "800", "118.7", "32.0" },
+                new[] { "夕阳红福利院", "鼓楼区", "三级", "钱七", "13600000000", "600", "118.71", "32.01" });
+            var path = HostFixture.TempFile(".xlsx");
+            HostFixture.Save(workbook, path);
+            var uniacid = _fixture.NewUniacid();
+            var fileId = _fixture.AddFile(path, uniacid);
+
+            await _fixture.WithShortColumn("Units", "PrincipalPhoneNum", () =>
+                Assert.ThrowsAsync<Exception>(() => _fixture.Run<IImportUnitsJob>(job => job.Execute(fileId))));
+
+            var units = _fixture.Read(c => c.Units.Where(u => u.Uniacid == uniacid).OrderBy(u => u.Id).ToList());
+            Assert.Equal(new[] { ("紫峰大厦", 0), ("夕阳红福利院", 600) }, units.Select(u => (u.Name, u.UseArea)));
+        }
+
         [Theory]
         [InlineData(Converter.AreaUnits.m, 1)]
         [InlineData(Converter.AreaUnits.km, 1000000)]

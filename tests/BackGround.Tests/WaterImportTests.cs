@@ -48,12 +48,19 @@ namespace BackGround.Tests
             Assert.Equal(new[] { "2020-01-01", null, "2019" }, waters.Select(w => w.InstallDate));
             Assert.Equal(new short[] { 1, 2, 0 }, waters.Select(w => w.Status));
 
-            SaveSheet(path, new[] { area, "中山路", "1号", "118.7", "32.3", "2021-05-01", "坏" });
+            SaveSheet(path, new[] { area, "中山路", "1号", "118.7", "32.3", "2021-05-01", "不好用" });
             await _fixture.Run<IImportWaterJob>(job => job.Execute(fileId, 7));
 
             var updated = _fixture.Read(c => c.Water.Where(w => w.Uniacid == uniacid).OrderBy(w => w.Id).ToList());
             Assert.Equal(3, updated.Count);
-            Assert.Equal((118.7f, "2021-05-01", (short)0), (updated[0].Longitude, updated[0].InstallDate, updated[0].Status));
+            Assert.Equal((118.7f, "2021-05-01", (short)2), (updated[0].Longitude, updated[0].InstallDate, updated[0].Status));
+
+            // Blank coordinates, date and status keep the stored values.
+            SaveSheet(path, new[] { area, "中山路", "1号", "", "", "", "" });
+            await _fixture.Run<IImportWaterJob>(job => job.Execute(fileId, 7));
+
+            var kept = _fixture.Read(c => c.Water.Where(w => w.Uniacid == uniacid).OrderBy(w => w.Id).First());
+            Assert.Equal((118.7f, 32.3f, "2021-05-01", (short)2), (kept.Longitude, kept.Latitude, kept.InstallDate, kept.Status));
         }
 
         [Fact]

@@ -92,6 +92,8 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
                 }
                 catch (Exception e)
                 {
+                    // Drop the row that failed, so the rows after it are saved on their own.
+                    _context.ChangeTracker.Clear();
                     if (!errorMessages.Contains(e.Message))
                         errorMessages.Add(e.Message);
 

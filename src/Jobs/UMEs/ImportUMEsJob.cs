@@ -68,8 +68,9 @@ namespace BackGround.Hangfire.Jobs.UMEs
 
         /// <summary>
         /// Adds a member or updates the job title of a member already saved. A match needs the same
-        /// name, gender, phone, uniacid and unit, so a changed phone number adds a new row. Changes
-        /// are saved once, after every row.
+        /// name, gender, phone, uniacid and unit, so a changed phone number adds a new row. A new
+        /// member is saved at once, so the same member further down is matched; other changes are
+        /// saved once, after every row.
         /// </summary>
         private async Task SaveFireMen(List<Dictionary<string, object>> fireMenInfos, int unitId, int uniacid)
         {
@@ -95,6 +96,7 @@ namespace BackGround.Hangfire.Jobs.UMEs
                 if(existFireMen == null)
                 {
                     await _context.FireMen.AddAsync(fireMen);
+                    await _context.SaveChangesAsync();
                 } else
                 {
                     if(existFireMen.Job != fireMen.Job)

@@ -53,7 +53,7 @@ namespace BackGround.Hangfire.Jobs.UMEs
                     }
                    
                 }
-                else if(lastMajor == "消防装备器材配备")
+                else if(lastMajor.Trim() == "消防装备器材配备")
                 {
                     
                     var minorKey = GetStringContentOfCell(contents[1]);

@@ -628,11 +628,12 @@ namespace BackGround.Hangfire.Jobs.Units
         }
 
         /// <summary>
-        /// Unlike the other categories, a failed save here is swallowed and the loop moves on to
-        /// the next row.
+        /// Unlike the other categories, a failed save here does not stop the loop: the row is
+        /// dropped, the next row is saved, and the errors are thrown after the last row.
         /// </summary>
         private async Task SaveWelfareInstitution(List<WelfareInstitution> welfareInstitutions, int uniacid, int groupId)
         {
+            var errorMessages = new List<string>();
             var existCategory = await GetOrAddCategory(typeof(WelfareInstitution), groupId, uniacid);
             var unitQuery = _context.Units.AsQueryable();
             foreach (var welfareInstitution in welfareInstitutions)
@@ -671,15 +672,20 @@ namespace BackGround.Hangfire.Jobs.Units
                     existUnit.Latitude = ParseGeoPoints(welfareInstitution.Latitude);
                     _context.Units.Update(existUnit);
                 }
-                // The entity from a failed save remains in the context with its pending state, so
-                // the next SaveChangesAsync call attempts it again.
                 try
                 {
                     await _context.SaveChangesAsync();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    // Drop the failed row, so that the next save does not attempt it again.
+                    _context.ChangeTracker.Clear();
+                    errorMessages.Add(e.Message);
                 }
+            }
+            if (errorMessages.Any())
+            {
+                throw new Exception(string.Join(';', errorMessages));
             }
         }
 
@@ -913,8 +919,7 @@ namespace BackGround.Hangfire.Jobs.Units
                     existUnit.SuperviseLevel = ConvertRegulatoryLevelToInt(industrialEnterprise.RegulatoryLevel);
                     existUnit.PrincipalName = industrialEnterprise.PersonInChargeOfSafetyInfo?.Name;
                     existUnit.PrincipalPhoneNum = industrialEnterprise.PersonInChargeOfSafetyInfo?.Phone;
-                    // Both area cells must be present, because either one being null throws during
-                    // conversion.
+                    // A blank area cell is stored as 0.
                     existUnit.CoverArea = ConvertAreaSizeToInt(industrialEnterprise.Survey.AreaCovered);
                     existUnit.UseArea = ConvertAreaSizeToInt(industrialEnterprise.Survey.BuildUpArea);
                     existUnit.Longitude = ParseGeoPoints(industrialEnterprise.Longitude);
@@ -1001,12 +1006,12 @@ namespace BackGround.Hangfire.Jobs.Units
         /// <summary>
         /// Converts a free-text area such as "120.5平方米" into whole square metres. The leading
         /// number is taken by the regex (here 120.5), the unit is picked from the text, and the
-        /// converted value is truncated by the int cast, so 120.5 m² is stored as 120. A null
-        /// argument throws at the Trim call, so every area cell the callers pass must be non-null.
+        /// converted value is truncated by the int cast, so 120.5 m² is stored as 120. A blank
+        /// cell gives 0.
         /// </summary>
         private int ConvertAreaSizeToInt(string area)
         {
-            area = area.Trim();
+            area = (area ?? string.Empty).Trim();
             //捕获数字
             var regex = "^\\d+\\.?\\d*";
             var match = Regex.Match(area, regex);
@@ -1046,7 +1051,7 @@ namespace BackGround.Hangfire.Jobs.Units
             {
                 converter = Infrastructure.Converts.Converter.AreaUnits.m;
             }
-            else if (string.IsNullOrEmpty(area.Replace(match.Value, "").Trim()))
+            else if (string.IsNullOrEmpty((match.Success ? area.Replace(match.Value, "") : area).Trim()))
             {
                 //默认为平方米
                 converter = Infrastructure.Converts.Converter.AreaUnits.m;

@@ -74,14 +74,15 @@ namespace BackGround.Hangfire.Jobs.Waters
                             await _context.Water.AddAsync(waterEntity);
                         } else
                         {
-                            // On update only coordinates, time, install date and status change;
-                            // owner, group, category and name stay as stored.
+                            // On update only coordinates, time, install date and status change,
+                            // and a blank one keeps its stored value; owner, group, category and
+                            // name stay as stored.
                             var water = BuildWater(result, currentArea, uniacid, groupId, categoryId);
-                            existWater.Longitude = water.Longitude;
-                            existWater.Latitude = water.Latitude;
+                            existWater.Longitude = result.Point == null ? existWater.Longitude : water.Longitude;
+                            existWater.Latitude = result.Point == null ? existWater.Latitude : water.Latitude;
                             existWater.UpdateTime = water.UpdateTime;
-                            existWater.InstallDate = water.InstallDate;
-                            existWater.Status = water.Status;
+                            existWater.InstallDate = water.InstallDate ?? existWater.InstallDate;
+                            existWater.Status = string.IsNullOrEmpty(result.WaterStatus) ? existWater.Status : water.Status;
                             _context.Water.Update(existWater);
                         }
                         // Saving after each row keeps earlier rows committed if a later row throws
@@ -105,8 +106,7 @@ namespace BackGround.Hangfire.Jobs.Waters
                 CategoryId = categoryId,
                 UpdateTime = DateTime.Now
             };
-            // With no point, coordinates stay unset on new rows and are overwritten with defaults
-            // on updates.
+            // With no point, coordinates stay unset.
             if (waterDto.Point != null)
             {
                 // Fallback pulls the first number out of text such as "E118.5°", giving 118.5.
@@ -141,8 +141,7 @@ namespace BackGround.Hangfire.Jobs.Waters
                     }
                 }
             }
-            // Install date and status are copied only when present; otherwise an update writes the
-            // default values over the stored ones.
+            // Install date and status are copied only when present.
             if (!string.IsNullOrEmpty(waterDto.ConstructionDate))
             {
                 water.InstallDate = waterDto.ConstructionDate;

@@ -30,12 +30,13 @@ namespace Application.Shared.Dtos.Units.Imports
     }
 
     /// <summary>
-    /// A category sheet with a 基本情况 group of the survey's columns.
+    /// A category sheet with a 基本情况 group of the survey's columns. A row whose survey cells
+    /// are all blank keeps an empty survey.
     /// </summary>
-    public abstract class SurveyedUnitImport<TSurvey> : UnitImport
+    public abstract class SurveyedUnitImport<TSurvey> : UnitImport where TSurvey : new()
     {
         [Header("基本情况")]
-        public TSurvey Survey { get; set; }
+        public TSurvey Survey { get; set; } = new TSurvey();
     }
 
     public class PersonInChargeOfSafetyInfo
