@@ -148,11 +148,11 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
         private double ConvertLength(string length)
         {
             var pattern = @"\d+\.?\d*";
-            var math = System.Text.RegularExpressions.Regex.Match(length, pattern);
-            if (math.Success)
+            var match = System.Text.RegularExpressions.Regex.Match(length, pattern);
+            if (match.Success)
             {
-                var value = double.Parse(math.Value);
-                var unit = length.Replace(math.Value, "").ToLower();
+                var value = double.Parse(match.Value);
+                var unit = length.Replace(match.Value, "").ToLower();
                 Converter.LengthUnits lengthUnits;
                 if (unit == Converter.LengthUnits.M.ToString().ToLower())
                 {
@@ -191,11 +191,11 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
         private double ConvertPresure(string presure)
         {
             var pattern = @"\d+\.?\d*";
-            var math = System.Text.RegularExpressions.Regex.Match(presure, pattern);
-            if (math.Success)
+            var match = System.Text.RegularExpressions.Regex.Match(presure, pattern);
+            if (match.Success)
             {
-                var value = double.Parse(math.Value);
-                var unit = presure.Replace(math.Value, "").ToLower();
+                var value = double.Parse(match.Value);
+                var unit = presure.Replace(match.Value, "").ToLower();
                 Converter.PresureUnits presureUnits;
                 if (unit == Converter.PresureUnits.MPA.ToString().ToLower())
                 {

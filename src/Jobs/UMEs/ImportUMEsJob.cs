@@ -161,10 +161,10 @@ namespace BackGround.Hangfire.Jobs.UMEs
         private int GetCount(string countStr)
         {
             var pattern = @"\d+";
-            var math = System.Text.RegularExpressions.Regex.Match(countStr, pattern);
-            if (math.Success)
+            var match = System.Text.RegularExpressions.Regex.Match(countStr, pattern);
+            if (match.Success)
             {
-                return int.Parse(math.Value);
+                return int.Parse(match.Value);
             }
             return 0;
         }

@@ -78,8 +78,8 @@ namespace BackGround.Hangfire.Jobs.UMEs
 
             }
             (allInfo["队员情况"] as List<Dictionary<string, object>>).AddRange(GetFireMenInfos(fireMenRows));
-            (allInfo["消防装备器材配备"] as List<Dictionary<string, object>>).Add(GetEuipmentMenInfos(eqRows));
-            (allInfo["消防装备器材配备"] as List<Dictionary<string, object>>).Add(GetOtherEuipmentMenInfos(otherEqRows));
+            (allInfo["消防装备器材配备"] as List<Dictionary<string, object>>).Add(GetEquipmentInfos(eqRows));
+            (allInfo["消防装备器材配备"] as List<Dictionary<string, object>>).Add(GetOtherEquipmentInfos(otherEqRows));
             return allInfo;
         }
 
@@ -117,7 +117,7 @@ namespace BackGround.Hangfire.Jobs.UMEs
         /// rows[i+1] throw. Column 0 is skipped, and only the first paragraph of a name cell is
         /// used. When a name repeats, its first value is kept.
         /// </summary>
-        private Dictionary<string, object> GetEuipmentMenInfos(List<XWPFTableRow> rows)
+        private Dictionary<string, object> GetEquipmentInfos(List<XWPFTableRow> rows)
         {
             var eqInfo = new Dictionary<string, object>();
             for (var i = 0; i < rows.Count; i += 2)
@@ -137,7 +137,7 @@ namespace BackGround.Hangfire.Jobs.UMEs
         /// <summary>
         /// Same pairing as above, but data starts at column 2 and the name is the full cell text.
         /// </summary>
-        private Dictionary<string, object> GetOtherEuipmentMenInfos(List<XWPFTableRow> rows)
+        private Dictionary<string, object> GetOtherEquipmentInfos(List<XWPFTableRow> rows)
         {
             var eqInfo = new Dictionary<string, object>();
             for (var i = 0; i < rows.Count; i += 2)

@@ -59,7 +59,7 @@ namespace BackGround.Hangfire.Jobs.Units
             var workBook = _excelParser.ReadExcel(fileName);
             var industrialEnterprises = _excelParser.ParseExcel<IndustrialEnterprise>(workBook);
             var tallBuildings = _excelParser.ParseExcel<TallBuilding>(workBook);
-            var underGrunds = _excelParser.ParseExcel<UnderGround>(workBook);
+            var underGrounds = _excelParser.ParseExcel<UnderGround>(workBook);
             var hotels = _excelParser.ParseExcel<Hotel>(workBook);
             var others = _excelParser.ParseExcel<Other>(workBook);
             var welfareInstitutions = _excelParser.ParseExcel<WelfareInstitution>(workBook);
@@ -82,12 +82,12 @@ namespace BackGround.Hangfire.Jobs.Units
             // the later sheet in this list sets its final CategoryId and fields.
             await SaveIndustrialEnterprises(industrialEnterprises, uniacid, groupId);
             await SaveTallBuildings(tallBuildings, uniacid, groupId);
-            await SaveUnderGrounds(underGrunds, uniacid, groupId);
+            await SaveUnderGrounds(underGrounds, uniacid, groupId);
             await SaveHotels(hotels, uniacid, groupId);
             await SaveOthers(others, uniacid, groupId);
             await SaveWelfareInstitution(welfareInstitutions, uniacid, groupId);
             await SaveStateOrgans(stateOrgans, uniacid, groupId);
-            await SavePBCs(bPCs, uniacid, groupId);
+            await SaveBPCs(bPCs, uniacid, groupId);
             await SaveSchools(schools, uniacid, groupId);
             await SaveMedicalInstitutions(medicalInstitutions, uniacid, groupId);
             await SavePublicEntertainments(publicEntertainments, uniacid, groupId);
@@ -538,7 +538,7 @@ namespace BackGround.Hangfire.Jobs.Units
             }
         }
 
-        private async Task SavePBCs(List<BPC> bPCs, int uniacid, int groupId)
+        private async Task SaveBPCs(List<BPC> bPCs, int uniacid, int groupId)
         {
             var existCategory = await GetOrAddCategory(typeof(BPC), groupId, uniacid);
             var unitQuery = _context.Units.AsQueryable();
@@ -1024,37 +1024,37 @@ namespace BackGround.Hangfire.Jobs.Units
                 areaValue = double.Parse(match.Value);
             }
             //捕获单位
-            Infrastructure.Converts.Converter.AreaUnits converter;
+            Infrastructure.Converts.Converter.AreaUnits areaUnit;
             // The unit branches are tested in this order and the first match wins. "m" also stands
             // inside "km" and "mu", so the square-metre branch comes after the other units.
             if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.km.ToString()) || area.Contains("k㎡") || area.Contains("平方公里"))
             {
-                converter = Infrastructure.Converts.Converter.AreaUnits.km;
+                areaUnit = Infrastructure.Converts.Converter.AreaUnits.km;
             }
             else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.ha.ToString()))
             {
-                converter = Infrastructure.Converts.Converter.AreaUnits.ha;
+                areaUnit = Infrastructure.Converts.Converter.AreaUnits.ha;
             }
             else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.hu.ToString()))
             {
-                converter = Infrastructure.Converts.Converter.AreaUnits.hu;
+                areaUnit = Infrastructure.Converts.Converter.AreaUnits.hu;
             }
             else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.mu.ToString()))
             {
-                converter = Infrastructure.Converts.Converter.AreaUnits.mu;
+                areaUnit = Infrastructure.Converts.Converter.AreaUnits.mu;
             }
             else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.fen.ToString()))
             {
-                converter = Infrastructure.Converts.Converter.AreaUnits.fen;
+                areaUnit = Infrastructure.Converts.Converter.AreaUnits.fen;
             }
             else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.m.ToString()) || area.Contains("㎡") || area.Contains("平方米"))
             {
-                converter = Infrastructure.Converts.Converter.AreaUnits.m;
+                areaUnit = Infrastructure.Converts.Converter.AreaUnits.m;
             }
             else if (string.IsNullOrEmpty((match.Success ? area.Replace(match.Value, "") : area).Trim()))
             {
                 //默认为平方米
-                converter = Infrastructure.Converts.Converter.AreaUnits.m;
+                areaUnit = Infrastructure.Converts.Converter.AreaUnits.m;
             }
             else
             {
@@ -1065,7 +1065,7 @@ namespace BackGround.Hangfire.Jobs.Units
             }
             // Every unit is normalised to square metres before truncation, so CoverArea and
             // UseArea always hold square metres.
-            var result = _converter.ConvertArea(areaValue, converter, Infrastructure.Converts.Converter.AreaUnits.m);
+            var result = _converter.ConvertArea(areaValue, areaUnit, Infrastructure.Converts.Converter.AreaUnits.m);
             return (int)result;
         }
 
