@@ -103,7 +103,7 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
 
             if (errorMessages.Any())
             {
-                var message = string.Join<string>(';', errorMessages);
+                var message = string.Join(';', errorMessages);
                 throw new Exception(message);
             }
 

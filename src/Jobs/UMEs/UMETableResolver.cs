@@ -96,7 +96,7 @@ namespace BackGround.Hangfire.Jobs.UMEs
         private List<Dictionary<string, object>> GetFireMenInfos(List<XWPFTableRow> rows)
         {
             var result = new List<Dictionary<string, object>>();
-            rows.ForEach(new Action<XWPFTableRow>(row =>
+            rows.ForEach(row =>
             {
                 var cells = row.GetTableCells();
                 var rowDict = new Dictionary<string, object>();
@@ -109,7 +109,7 @@ namespace BackGround.Hangfire.Jobs.UMEs
 
                 }
                 result.Add(rowDict);
-            }));
+            });
             return result;
         }
         /// <summary>

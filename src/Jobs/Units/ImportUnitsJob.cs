@@ -19,8 +19,8 @@ namespace BackGround.Hangfire.Jobs.Units
     {
         private readonly IParser _excelParser;
         private readonly FireStationDbContext _context;
-        private readonly Infrastructure.Converts.IConverter _converter;
-        public ImportUnitsJob(IParser parser, FireStationDbContext context, Infrastructure.Converts.IConverter converter)
+        private readonly IConverter _converter;
+        public ImportUnitsJob(IParser parser, FireStationDbContext context, IConverter converter)
         {
             _excelParser = parser;
             _context = context;
@@ -489,9 +489,9 @@ namespace BackGround.Hangfire.Jobs.Units
         /// Schools also store a headcount. PeopleNum is taken from the student count rather than
         /// the employee count.
         /// </summary>
-        private async Task SaveSchools(List<Application.Shared.Dtos.Units.Imports.School> schools, int uniacid, int groupId)
+        private async Task SaveSchools(List<School> schools, int uniacid, int groupId)
         {
-            var existCategory = await GetOrAddCategory(typeof(Application.Shared.Dtos.Units.Imports.School), groupId, uniacid);
+            var existCategory = await GetOrAddCategory(typeof(School), groupId, uniacid);
 
             var unitQuery = _context.Units.AsQueryable();
             foreach (var school in schools)
@@ -1024,37 +1024,37 @@ namespace BackGround.Hangfire.Jobs.Units
                 areaValue = double.Parse(match.Value);
             }
             //捕获单位
-            Infrastructure.Converts.Converter.AreaUnits areaUnit;
+            Converter.AreaUnits areaUnit;
             // The unit branches are tested in this order and the first match wins. "m" also stands
             // inside "km" and "mu", so the square-metre branch comes after the other units.
-            if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.km.ToString()) || area.Contains("k㎡") || area.Contains("平方公里"))
+            if (area.Contains(Converter.AreaUnits.km.ToString()) || area.Contains("k㎡") || area.Contains("平方公里"))
             {
-                areaUnit = Infrastructure.Converts.Converter.AreaUnits.km;
+                areaUnit = Converter.AreaUnits.km;
             }
-            else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.ha.ToString()))
+            else if (area.Contains(Converter.AreaUnits.ha.ToString()))
             {
-                areaUnit = Infrastructure.Converts.Converter.AreaUnits.ha;
+                areaUnit = Converter.AreaUnits.ha;
             }
-            else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.hu.ToString()))
+            else if (area.Contains(Converter.AreaUnits.hu.ToString()))
             {
-                areaUnit = Infrastructure.Converts.Converter.AreaUnits.hu;
+                areaUnit = Converter.AreaUnits.hu;
             }
-            else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.mu.ToString()))
+            else if (area.Contains(Converter.AreaUnits.mu.ToString()))
             {
-                areaUnit = Infrastructure.Converts.Converter.AreaUnits.mu;
+                areaUnit = Converter.AreaUnits.mu;
             }
-            else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.fen.ToString()))
+            else if (area.Contains(Converter.AreaUnits.fen.ToString()))
             {
-                areaUnit = Infrastructure.Converts.Converter.AreaUnits.fen;
+                areaUnit = Converter.AreaUnits.fen;
             }
-            else if (area.Contains(Infrastructure.Converts.Converter.AreaUnits.m.ToString()) || area.Contains("㎡") || area.Contains("平方米"))
+            else if (area.Contains(Converter.AreaUnits.m.ToString()) || area.Contains("㎡") || area.Contains("平方米"))
             {
-                areaUnit = Infrastructure.Converts.Converter.AreaUnits.m;
+                areaUnit = Converter.AreaUnits.m;
             }
             else if (string.IsNullOrEmpty((match.Success ? area.Replace(match.Value, "") : area).Trim()))
             {
                 //默认为平方米
-                areaUnit = Infrastructure.Converts.Converter.AreaUnits.m;
+                areaUnit = Converter.AreaUnits.m;
             }
             else
             {
@@ -1065,7 +1065,7 @@ namespace BackGround.Hangfire.Jobs.Units
             }
             // Every unit is normalised to square metres before truncation, so CoverArea and
             // UseArea always hold square metres.
-            var result = _converter.ConvertArea(areaValue, areaUnit, Infrastructure.Converts.Converter.AreaUnits.m);
+            var result = _converter.ConvertArea(areaValue, areaUnit, Converter.AreaUnits.m);
             return (int)result;
         }
 
