@@ -47,7 +47,6 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
             {
                 throw new Exception($"没有找到文件{fileId}的单位关联记录");
             }
-            var unitId = fileUnit.UnitId;
             var uniacid = fileUnit.Uniacid;
             var groupId = fileUnit.GroupId;
             var fileName = file.Path;
@@ -103,8 +102,7 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
 
             if (errorMessages.Any())
             {
-                var message = string.Join(';', errorMessages);
-                throw new Exception(message);
+                throw new Exception(string.Join(';', errorMessages));
             }
 
         }
@@ -217,8 +215,7 @@ namespace BackGround.Hangfire.Jobs.FireHydrant
                 {
                     throw new Exception("压力值非法" + presure);
                 }
-                var result = _converter.ConvertPresure(value, presureUnits, Converter.PresureUnits.MPA);
-                return result;
+                return _converter.ConvertPresure(value, presureUnits, Converter.PresureUnits.MPA);
             }
             else
             {

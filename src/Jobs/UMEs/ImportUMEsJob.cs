@@ -46,8 +46,6 @@ namespace BackGround.Hangfire.Jobs.UMEs
             var unitId = fileUnit.UnitId;
             var uniacid = fileUnit.Uniacid;
             var fileName = file.Path;
-            var errorMessages = new List<string>();
-            var waterQuery = _context.Water.AsQueryable();
             // The document is closed right after parsing, so all later steps work only on the
             // dictionaries built from it.
             var word = _parser.ReadDocument(fileName);

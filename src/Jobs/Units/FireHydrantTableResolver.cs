@@ -39,10 +39,8 @@ namespace BackGround.Hangfire.Jobs.Units
             // Cells from all rows are flattened into one list, so a label in the last column pairs
             // with the first cell of the next row.
             List<XWPFTableCell> cells = new List<XWPFTableCell>();
-            int rowIndex;
             foreach(var row in table.Rows)
             {
-                rowIndex = table.Rows.IndexOf(row);
                 foreach(var cell in row.GetTableCells())
                 {
                     cells.Add(cell);

@@ -50,7 +50,6 @@ namespace BackGround.Hangfire.Jobs.Units
                 throw new Exception($"没有找到文件{fileId}的单位关联记录");
                 
             }
-            var unitId = fileUnit.UnitId;
             var uniacid = fileUnit.Uniacid;
             var groupId = fileUnit.GroupId;
             var fileName = file.Path;
@@ -112,7 +111,6 @@ namespace BackGround.Hangfire.Jobs.Units
         /// </summary>
         private async Task SaveStorages(List<Storage> storages, int uniacid, int groupId)
         {
-            var errors = new List<string>();
             // Resolved once per sheet, so every row on the sheet gets the same CategoryId. An
             // empty sheet still creates its category.
             var existCategory = await GetOrAddCategory(typeof(Storage), groupId, uniacid);

@@ -28,8 +28,7 @@ namespace BackGround.Hangfire.Jobs.Waters
         }
 
         /// <summary>
-        /// Fails before importing anything if the uploaded file or its unit link is missing; unitId
-        /// is read but never used below.
+        /// Fails before importing anything if the uploaded file or its unit link is missing.
         /// </summary>
         public async Task Execute(Guid fileId, int categoryId)
         {
@@ -43,7 +42,6 @@ namespace BackGround.Hangfire.Jobs.Waters
             {
                 throw new Exception($"没有找到文件{fileId}的单位关联记录");
             }
-            int unitId = fileUnit.UnitId;
             int uniacid = fileUnit.Uniacid;
             int groupId = fileUnit.GroupId;
             var fileName = file.Path;
